@@ -22,6 +22,9 @@ namespace SysaTo.Core.Services
     public class AssemblyAITranscriptionService : ITranscriptionService, IDisposable
     {
         private const string Tag = "AssemblyAI";
+        // The streaming endpoint; SYSATO_STT_URL points it elsewhere.
+        private static string StreamingUrl =>
+            Environment.GetEnvironmentVariable("SYSATO_STT_URL") ?? "wss://streaming.assemblyai.com/v3/ws";
         private ClientWebSocket? _clientWebSocket;
         private CancellationTokenSource? _cancellationTokenSource;
         /// <summary>
@@ -74,7 +77,7 @@ namespace SysaTo.Core.Services
             _clientWebSocket    = new ClientWebSocket();
             // token= goes in the query string because it's a short-lived
             // one-shot token.
-            var uri = new Uri("wss://streaming.assemblyai.com/v3/ws?sample_rate=16000&speech_model=" + model + "&token=" + Uri.EscapeDataString(tempToken));
+            var uri = new Uri(StreamingUrl + "?sample_rate=16000&speech_model=" + model + "&token=" + Uri.EscapeDataString(tempToken));
             // Only the scheme, host and path are logged, so the token in the query string never
             // reaches the log file. The sample_rate of 16000 matches the 16 kHz mono format that
             // the audio service records.

@@ -46,8 +46,9 @@ public class AuthService : IAuthService, IDisposable
     /// </summary>
     private const string RegistryPath = @"Software\SysaTo\Auth";
 
-    // The SaaS base URL.
-    private static string AuthBaseUrl => "https://voice.example";
+    // The SaaS base URL; SYSATO_AUTH_URL points it elsewhere (SaaSTokenService uses the same).
+    internal static string AuthBaseUrl =>
+        Environment.GetEnvironmentVariable("SYSATO_AUTH_URL") ?? "https://voice.example";
 
     // The client ID registered as a Better Auth OAuth2 client.
     private static string ClientId => "YOUR_CLIENT_ID";
