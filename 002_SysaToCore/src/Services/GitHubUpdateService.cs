@@ -29,7 +29,6 @@ public class GitHubUpdateService : IUpdateService
         _httpClient = new HttpClient { Timeout = TimeSpan.FromMinutes(5) };
         // GitHub refuses API requests without a User-Agent.
         _httpClient.DefaultRequestHeaders.UserAgent.ParseAdd("SysaTo-Updater");
-        _httpClient.DefaultRequestHeaders.Accept.ParseAdd("application/vnd.github+json");
     }
 
     /// <summary>
