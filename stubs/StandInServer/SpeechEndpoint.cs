@@ -19,7 +19,7 @@ public static class SpeechEndpoint
     public const string InvalidTokenReason = "Invalid or expired temporary token";
     private const double FrameSeconds = 0.02;
     private const double SoundThresholdDb = -40.0;
-    private const double EndOfStretchSilenceSeconds = 0.3;
+    private const int EndOfStretchSilenceFrames = 15; // 300 ms
 
     public static void Map(WebApplication app, StandInState state)
     {
@@ -121,7 +121,7 @@ public static class SpeechEndpoint
                     _lastSound = _frames;
                 }
                 _frames++;
-                if (_stretchStart >= 0 && (_frames - 1 - _lastSound) * FrameSeconds >= EndOfStretchSilenceSeconds - 1e-9)
+                if (_stretchStart >= 0 && _frames - 1 - _lastSound >= EndOfStretchSilenceFrames)
                     await EndStretchAsync();
             }
             _pending.RemoveRange(0, offset);
