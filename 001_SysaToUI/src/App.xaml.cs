@@ -117,6 +117,11 @@ namespace SysaTo.UI
         /// </summary>
         private int _stopInProgress;
         /// <summary>
+        /// Raised by every stop. A start keeps the value it began with and, after each await, ends
+        /// itself when it has changed, even if that stop has already finished.
+        /// </summary>
+        private int _sessionGeneration;
+        /// <summary>
         /// Set when the hold hotkey is released before recording began, so the start path stops
         /// itself once connecting has begun.
         /// </summary>
@@ -508,8 +513,9 @@ namespace SysaTo.UI
 
         /// <summary>
         /// Async void with no awaiter: every failure is handled inside. Each await can let
-        /// StopListeningSession run, so after each one the method checks _stopInProgress and
-        /// returns without cleanup, because the stop has already done it.
+        /// StopListeningSession run, so after each one the method checks _sessionGeneration and
+        /// returns without cleanup, because the stop has already done it; only a lease minted after
+        /// that stop is released here.
         /// </summary>
         private async void StartListeningSession()
         {
@@ -535,6 +541,7 @@ namespace SysaTo.UI
             }
 
             _sessionStarting = true;
+            var generation = _sessionGeneration;
 
             try
             {
@@ -623,7 +630,7 @@ namespace SysaTo.UI
                     _disconnectTask = null;
                 }
 
-                if (_stopInProgress == 1)
+                if (generation != _sessionGeneration)
                 {
                     _sessionStarting = false;
                     return;
@@ -635,7 +642,7 @@ namespace SysaTo.UI
                 var clerkToken = await _authService.GetAccessTokenAsync();
                 AppLogger.Debug("Session", $"GetAccessTokenAsync returned: {(clerkToken != null ? "token OK" : "NULL")}, IsAuthenticated={_authService.IsAuthenticated}");
 
-                if (_stopInProgress == 1)
+                if (generation != _sessionGeneration)
                 {
                     _sessionStarting = false;
                     return;
@@ -664,10 +671,7 @@ namespace SysaTo.UI
                 SttTokenResult sttResult;
                 try
                 {
-                    // The lease id is stored at once so the stop's background task can release it
-                    // whatever happens next.
                     sttResult = await _tokenService!.MintTokenAsync(clerkToken);
-                    _currentLeaseId = sttResult.LeaseId;
                 }
                 catch (SttTokenException ex) when (ex.StatusCode == 402 && ex.ErrorCode == "free_limit_exceeded")
                 {
@@ -707,11 +711,17 @@ namespace SysaTo.UI
                     return;
                 }
 
-                if (_stopInProgress == 1)
+                if (generation != _sessionGeneration)
                 {
                     _sessionStarting = false;
+                    // The stop ran while minting and never saw this lease, so it is released here.
+                    try { await _tokenService.ReleaseLeaseAsync(clerkToken, sttResult.LeaseId); }
+                    catch (Exception ex) { AppLogger.Error("Session", ex, "Lease release failed"); }
                     return;
                 }
+                // The lease id is stored at once so the stop's background task can release it
+                // whatever happens next.
+                _currentLeaseId = sttResult.LeaseId;
 
                 AppLogger.Debug("Session", "Starting AssemblyAI connection...");
                 // The task is stored before it is awaited so a concurrent stop can pick it up as
@@ -727,20 +737,20 @@ namespace SysaTo.UI
                     return;
                 }
                 await connectTask;
-                if (_stopInProgress == 1)
+                if (generation != _sessionGeneration)
                 {
                     _sessionStarting = false;
                     return;
                 }
                 _connectTask = null;
-                // From here OnAudioAvailable sends chunks directly; the countdown starts even
-                // before any speech, so a silent pinned session still closes.
-                _isTranscriptionReady = true;
+                // The countdown starts even before any speech, so a silent pinned session still
+                // closes.
                 _sessionStarting = false;
                 AppLogger.Info("Session", "Session fully ready — transcription active");
                 ResetTranscriptInactivityTimer();
 
-                // Sends the audio captured while connecting, oldest first.
+                // Sends the audio captured while connecting, oldest first; from then on
+                // OnAudioAvailable sends chunks directly.
                 await FlushPendingAudioAsync();
             }
             catch (OperationCanceledException)
@@ -761,24 +771,26 @@ namespace SysaTo.UI
 
         /// <summary>
         /// Before the connection is ready, chunks are queued up to MaxPendingAudioChunks with the
-        /// oldest dropped; after that they go straight to the service.
+        /// oldest dropped; after that they go straight to the service. The check and the send are
+        /// made under the lock that the flush sets readiness under, so no chunk overtakes a queued
+        /// one.
         /// </summary>
         private void OnAudioAvailable(object? sender, byte[] buffer)
         {
-            if (_isTranscriptionReady == false)
+            lock (_pendingAudioLock)
             {
-                lock (_pendingAudioLock)
+                if (_isTranscriptionReady == false)
                 {
                     _pendingAudio.Enqueue(buffer);
                     while (_pendingAudio.Count > MaxPendingAudioChunks)
                     {
                         _pendingAudio.Dequeue();
                     }
+                    return;
                 }
-                return;
-            }
 
-            _transcriptionService!.SendAudioAsync(buffer);
+                _transcriptionService!.SendAudioAsync(buffer);
+            }
         }
 
         /// <summary>
@@ -883,15 +895,16 @@ namespace SysaTo.UI
 
         /// <summary>
         /// Returns the part of <paramref name="candidate"/> that has not been pasted yet,
-        /// using the longest overlap between the end of <paramref name="alreadyPasted"/>
-        /// and the start of <paramref name="candidate"/>, and falls back to the full
-        /// candidate if nothing overlaps.
+        /// using the longest overlap of whole words between the end of
+        /// <paramref name="alreadyPasted"/> and the start of <paramref name="candidate"/>, and
+        /// falls back to the full candidate if nothing overlaps.
         /// </summary>
         private static string ComputeIncrementalSuffix(string alreadyPasted, string candidate)
         {
             // Example: already "ok so", candidate "so then"; overlaps 5, 4 and 3 fail, overlap 2
-            // ("so") matches, and "then" is returned. An already "hello world" with candidate "how
-            // are you" has no overlap, so the whole candidate is returned.
+            // ("so") matches, and "then" is returned. An already "hello world" with candidate "do
+            // it" has no whole-word overlap (the shared "d" is only part of a word), so the whole
+            // candidate is returned.
             string trimmedPasted = alreadyPasted.Trim();
             string trimmedCandidate = candidate.Trim();
             if (string.IsNullOrEmpty(trimmedCandidate)) return string.Empty;
@@ -902,7 +915,9 @@ namespace SysaTo.UI
             {
                 string alreadyTail = trimmedPasted.Substring(trimmedPasted.Length - overlap);
                 string candidatePrefix = trimmedCandidate.Substring(0, overlap);
-                if (string.Equals(alreadyTail, candidatePrefix, StringComparison.Ordinal))
+                if (string.Equals(alreadyTail, candidatePrefix, StringComparison.Ordinal)
+                    && (overlap == trimmedPasted.Length || char.IsWhiteSpace(trimmedPasted[^(overlap + 1)]))
+                    && (overlap == trimmedCandidate.Length || char.IsWhiteSpace(trimmedCandidate[overlap])))
                 {
                     return trimmedCandidate.Substring(overlap).TrimStart();
                 }
@@ -951,6 +966,7 @@ namespace SysaTo.UI
                 return;
             }
             AppLogger.Info("Session", "StopListeningSession — begin");
+            _sessionGeneration++;
             _sessionStarting = false;
             _isTranscriptionReady = false;
             CancelTranscriptInactivityTimer();
@@ -1310,17 +1326,19 @@ namespace SysaTo.UI
         private async Task FlushPendingAudioAsync()
         {
             List<byte[]> pendingChunks;
+            List<Task> sends;
 
             lock (_pendingAudioLock)
             {
                 pendingChunks = new List<byte[]>(_pendingAudio);
                 _pendingAudio.Clear();
+                // The queued chunks are handed to the service, oldest first, in the same lock that
+                // marks the session ready, so the service sends them before any later chunk.
+                _isTranscriptionReady = true;
+                sends = pendingChunks.ConvertAll(_transcriptionService!.SendAudioAsync);
             }
 
-            foreach (var chunk in pendingChunks)
-            {
-                await _transcriptionService!.SendAudioAsync(chunk);
-            }
+            await Task.WhenAll(sends);
         }
 
         private void ClearPendingAudio()

@@ -391,6 +391,8 @@ namespace SysaTo.UI
             }
 
             _isFinishing = true;
+            // The pill is no longer open, so a later ShowAnimated expands it again.
+            _isOpenAnimated = false;
 
             // Ocultar subtítulo y contenido expandido
             TranscriptBubble.Visibility = Visibility.Collapsed;
@@ -642,6 +644,7 @@ namespace SysaTo.UI
         /// </summary>
         protected override void OnClosed(EventArgs e)
         {
+            _silenceTimer.Stop();
             _transitionTimer.Stop();
             _visualTimer.Stop();
             _audioService.AudioAvailable -= OnAudioAvailable;

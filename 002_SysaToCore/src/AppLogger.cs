@@ -53,22 +53,27 @@ namespace SysaTo.Core
             Directory.CreateDirectory(appData);
             _logFilePath = Path.Combine(appData, "sysato.log");
 
-            // Rotate if the existing file is already too large
-            try
+            // Rotate if the existing file is already too large; under the append lock, so an entry
+            // from another thread waits for the truncation and a second caller finds it done.
+            lock (_lock)
             {
-                // Rotation happens only here, once per process, so a long-running process can grow
-                // the file past the limit. For example, a 6 MB file found at start is copied over
-                // sysato-prev.log and the live file is emptied.
-                if (File.Exists(_logFilePath) &&
-                    new FileInfo(_logFilePath).Length > MaxLogSizeBytes)
+                try
                 {
-                    var prev = Path.Combine(appData, "sysato-prev.log");
-                    File.Copy(_logFilePath, prev, overwrite: true);
-                    // Truncating rather than deleting keeps the same path for every later append.
-                    File.WriteAllText(_logFilePath, string.Empty);
+                    // Rotation happens only here, once per process, so a long-running process can
+                    // grow the file past the limit. For example, a 6 MB file found at start is
+                    // copied over sysato-prev.log and the live file is emptied.
+                    if (File.Exists(_logFilePath) &&
+                        new FileInfo(_logFilePath).Length > MaxLogSizeBytes)
+                    {
+                        var prev = Path.Combine(appData, "sysato-prev.log");
+                        File.Copy(_logFilePath, prev, overwrite: true);
+                        // Truncating rather than deleting keeps the same path for every later
+                        // append.
+                        File.WriteAllText(_logFilePath, string.Empty);
+                    }
                 }
+                catch { /* ignore rotation errors */ }
             }
-            catch { /* ignore rotation errors */ }
         }
 
         // ── Public API ────────────────────────────────────────────────────────────

@@ -44,6 +44,25 @@ public class TranscriptionTests
     }
 
     [Fact]
+    public async Task LastTurnStillArrivesWhenInterimsAreUnreadAtDisconnect()
+    {
+        await using var server = await StandIn.StartAsync();
+        var auth = await server.SignInAsync("eva@example.com");
+        var minted = await new SaaSTokenService().MintTokenAsync((await auth.GetAccessTokenAsync())!);
+        var stt = new AssemblyAITranscriptionService();
+        var finals = new ConcurrentQueue<string>();
+        stt.TranscriptReceived += (_, text) => finals.Enqueue(text);
+
+        await stt.ConnectAsync(minted.Token);
+        foreach (var chunk in Pcm(1.0, true).ToArray().Chunk(640))
+            await stt.SendAudioAsync(chunk);
+        // Disconnecting at once leaves the interims for the last chunks unread.
+        await stt.DisconnectAsync();
+
+        Assert.Equal(["som-1.0s"], finals);
+    }
+
+    [Fact]
     public async Task TokenNotMintedIsRefusedWithTheReason()
     {
         await using var server = await StandIn.StartAsync();

@@ -98,18 +98,18 @@ namespace SysaTo.Core.Services
             // messageBuffer until EndOfMessage is set.
             var buffer         = new byte[16384];
             var messageBuffer  = new StringBuilder();
+            // Taken once: DisconnectAsync clears the fields before its flush wait, and the loop
+            // has to keep reading until it cancels the token.
+            var socket         = _clientWebSocket!;
+            var cts            = _cancellationTokenSource!;
 
-            // The fields are re-read on every pass, so once DisconnectAsync clears them and
-            // cancels the token, the loop exits.
-            while (_clientWebSocket != null &&
-                   _cancellationTokenSource != null &&
-                   _clientWebSocket.State == WebSocketState.Open &&
-                   !_cancellationTokenSource.IsCancellationRequested)
+            while (socket.State == WebSocketState.Open &&
+                   !cts.IsCancellationRequested)
             {
                 try
                 {
-                    var result = await _clientWebSocket.ReceiveAsync(
-                        new ArraySegment<byte>(buffer), _cancellationTokenSource.Token);
+                    var result = await socket.ReceiveAsync(
+                        new ArraySegment<byte>(buffer), cts.Token);
 
                     // Binary messages from the server are ignored; only text and close frames are
                     // handled.
@@ -132,7 +132,7 @@ namespace SysaTo.Core.Services
                         ConnectionError?.Invoke(this, closeReason);
                         try
                         {
-                            await _clientWebSocket.CloseAsync(
+                            await socket.CloseAsync(
                                 WebSocketCloseStatus.NormalClosure, "Closed by server",
                                 CancellationToken.None);
                         }
@@ -167,7 +167,7 @@ namespace SysaTo.Core.Services
             }
 
             // ReceiveLoopAsync is fire-and-forget; no caller to observe task state.
-            AppLogger.Debug(Tag, $"ReceiveLoop ended. State={_clientWebSocket?.State}");
+            AppLogger.Debug(Tag, $"ReceiveLoop ended. State={socket.State}");
         }
 
         /// <summary>

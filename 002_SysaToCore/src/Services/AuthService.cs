@@ -150,7 +150,7 @@ public class AuthService : IAuthService, IDisposable
             _expectedState = state;
             // Created before the browser opens so that a callback arriving quickly already has
             // something to resolve.
-            _loginTcs = new TaskCompletionSource<string?>();
+            var loginTcs = _loginTcs = new TaskCompletionSource<string?>();
 
             // Ensure the sysato:// protocol handler is registered in HKCU.
             RegisterProtocolHandler();
@@ -172,17 +172,20 @@ public class AuthService : IAuthService, IDisposable
             // Wait for the protocol handler to deliver the authorization code.
             // Timeout after 5 minutes to avoid leaving a hanging task.
             using var cts = new CancellationTokenSource(TimeSpan.FromMinutes(5));
-            // On timeout the source resolves with null rather than being cancelled, so the await
-            // below returns instead of throwing.
-            cts.Token.Register(() => _loginTcs!.TrySetResult(null));
+            // On timeout this login's own source resolves with null rather than being cancelled,
+            // so the await below returns instead of throwing.
+            cts.Token.Register(() => loginTcs.TrySetResult(null));
 
             // The resolved value is the authorization code passed in by HandleProtocolUri, which
             // is why it goes straight into the exchange.
-            var callbackUrl = await _loginTcs.Task;
+            var callbackUrl = await loginTcs.Task;
             // Cleared after the wait so callbacks that arrive late or twice find no matching state
-            // and are dropped.
-            _loginTcs = null;
-            _expectedState = null;
+            // and are dropped; a later login that replaced them keeps its own.
+            if (_loginTcs == loginTcs)
+            {
+                _loginTcs = null;
+                _expectedState = null;
+            }
 
             if (callbackUrl == null)
                 return false; // timed out
