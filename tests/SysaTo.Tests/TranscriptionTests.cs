@@ -15,19 +15,26 @@ public class TranscriptionTests
         Enumerable.Range(0, (int)(seconds * SampleRate)).SelectMany(i =>
             BitConverter.GetBytes((short)(tone ? 9830 * Math.Sin(2 * Math.PI * 440 * i / SampleRate) : 0)));
 
-    [Fact]
-    public async Task SessionStreamsAudioAndDeliversEachStretchAsATurn()
+    /// <summary>Signs eva in, mints her a speech token and connects with it, collecting the finals.</summary>
+    private static async Task<(AssemblyAITranscriptionService, ConcurrentQueue<string>)> ConnectSignedInAsync(StandIn server)
     {
-        await using var server = await StandIn.StartAsync();
         var auth = await server.SignInAsync("eva@example.com");
         var minted = await new SaaSTokenService().MintTokenAsync((await auth.GetAccessTokenAsync())!);
         var stt = new AssemblyAITranscriptionService();
         var finals = new ConcurrentQueue<string>();
-        var interims = new ConcurrentQueue<string>();
         stt.TranscriptReceived += (_, text) => finals.Enqueue(text);
+        await stt.ConnectAsync(minted.Token);
+        return (stt, finals);
+    }
+
+    [Fact]
+    public async Task SessionStreamsAudioAndDeliversEachStretchAsATurn()
+    {
+        await using var server = await StandIn.StartAsync();
+        var (stt, finals) = await ConnectSignedInAsync(server);
+        var interims = new ConcurrentQueue<string>();
         stt.InterimTranscriptReceived += (_, text) => interims.Enqueue(text);
 
-        await stt.ConnectAsync(minted.Token);
         var audio = Pcm(0.5, true).Concat(Pcm(0.6, false)).Concat(Pcm(1.0, true)).Concat(Pcm(0.1, false)).ToArray();
         foreach (var chunk in audio.Chunk(3200))
             await stt.SendAudioAsync(chunk);
@@ -47,13 +54,7 @@ public class TranscriptionTests
     public async Task LastTurnStillArrivesWhenInterimsAreUnreadAtDisconnect()
     {
         await using var server = await StandIn.StartAsync();
-        var auth = await server.SignInAsync("eva@example.com");
-        var minted = await new SaaSTokenService().MintTokenAsync((await auth.GetAccessTokenAsync())!);
-        var stt = new AssemblyAITranscriptionService();
-        var finals = new ConcurrentQueue<string>();
-        stt.TranscriptReceived += (_, text) => finals.Enqueue(text);
-
-        await stt.ConnectAsync(minted.Token);
+        var (stt, finals) = await ConnectSignedInAsync(server);
         foreach (var chunk in Pcm(1.0, true).ToArray().Chunk(640))
             await stt.SendAudioAsync(chunk);
         // Disconnecting at once leaves the interims for the last chunks unread.
