@@ -639,8 +639,8 @@ namespace SysaTo.UI
                 AppLogger.Debug("Session", $"Calling GetAccessTokenAsync...");
                 // The access token is needed to mint the speech token; a null result is classified
                 // as a network problem or an expired sign-in from IsAuthenticated afterwards.
-                var clerkToken = await _authService.GetAccessTokenAsync();
-                AppLogger.Debug("Session", $"GetAccessTokenAsync returned: {(clerkToken != null ? "token OK" : "NULL")}, IsAuthenticated={_authService.IsAuthenticated}");
+                var accessToken = await _authService.GetAccessTokenAsync();
+                AppLogger.Debug("Session", $"GetAccessTokenAsync returned: {(accessToken != null ? "token OK" : "NULL")}, IsAuthenticated={_authService.IsAuthenticated}");
 
                 if (generation != _sessionGeneration)
                 {
@@ -648,7 +648,7 @@ namespace SysaTo.UI
                     return;
                 }
 
-                if (clerkToken == null)
+                if (accessToken == null)
                 {
                     if (_authService.IsAuthenticated)
                     {
@@ -671,7 +671,7 @@ namespace SysaTo.UI
                 SttTokenResult sttResult;
                 try
                 {
-                    sttResult = await _tokenService!.MintTokenAsync(clerkToken);
+                    sttResult = await _tokenService!.MintTokenAsync(accessToken);
                 }
                 catch (SttTokenException ex) when (ex.StatusCode == 402 && ex.ErrorCode == "free_limit_exceeded")
                 {
@@ -715,7 +715,7 @@ namespace SysaTo.UI
                 {
                     _sessionStarting = false;
                     // The stop ran while minting and never saw this lease, so it is released here.
-                    try { await _tokenService.ReleaseLeaseAsync(clerkToken, sttResult.LeaseId); }
+                    try { await _tokenService.ReleaseLeaseAsync(accessToken, sttResult.LeaseId); }
                     catch (Exception ex) { AppLogger.Error("Session", ex, "Lease release failed"); }
                     return;
                 }
@@ -1057,10 +1057,10 @@ namespace SysaTo.UI
                     {
                         try
                         {
-                            var clerkToken = await _authService.GetAccessTokenAsync();
-                            if (clerkToken != null)
+                            var accessToken = await _authService.GetAccessTokenAsync();
+                            if (accessToken != null)
                             {
-                                await _tokenService.ReleaseLeaseAsync(clerkToken, _currentLeaseId);
+                                await _tokenService.ReleaseLeaseAsync(accessToken, _currentLeaseId);
                                 AppLogger.Debug("Session", "Lease released successfully");
                             }
                             else
@@ -1423,7 +1423,7 @@ namespace SysaTo.UI
             _isCheckingForUpdates = true;
             try
             {
-                int checkFailed = 0;
+                bool checkFailed = false;
                 try
                 {
                     await Dispatcher.InvokeAsync(() =>
@@ -1479,10 +1479,10 @@ namespace SysaTo.UI
                 {
                     // Any failure, in the service call or in the UI updates, is only remembered
                     // here and reported below if the check was manual.
-                    checkFailed = 1;
+                    checkFailed = true;
                 }
 
-                if (checkFailed == 1 && showNoUpdateFeedback)
+                if (checkFailed && showNoUpdateFeedback)
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
