@@ -104,7 +104,7 @@ namespace SysaTo.UI
         /// it on.
         /// </summary>
         private bool _autoCloseOnInactivity;
-        private int _currentAutoCloseDelaySeconds = 6;
+        private int _currentAutoCloseDelaySeconds = VoiceSessionSettings.DefaultAutoCloseDelaySeconds;
         /// <summary>
         /// Background work of the last stop: awaited by the next start so a new connection never
         /// overlaps the old disconnect.
@@ -148,7 +148,7 @@ namespace SysaTo.UI
                     {
                         using var pipeClient = new System.IO.Pipes.NamedPipeClientStream(
                             ".",
-                            "SysaTo.Auth",
+                            AuthService.PipeName,
                             System.IO.Pipes.PipeDirection.Out,
                             System.IO.Pipes.PipeOptions.CurrentUserOnly);
                         // Waits at most 3000 ms for the running instance's pipe server; any
@@ -561,14 +561,14 @@ namespace SysaTo.UI
 
                 try
                 {
-                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\SysaTo");
+                    using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(VoiceSessionSettings.AppRegistryPath);
                     if (key != null)
                     {
                         model = "u3-rt-pro";
                         language = key.GetValue("Language") as string ?? "pt-BR";
                         // Only a DWORD registry value matches int; any other type keeps the
                         // current delay. Registry errors are swallowed and the defaults are kept.
-                        if (key.GetValue("AutoCloseDelaySeconds") is int delay)
+                        if (key.GetValue(VoiceSessionSettings.AutoCloseDelayRegistryValueName) is int delay)
                         {
                             autoCloseDelaySeconds = VoiceSessionSettings.ClampAutoCloseDelaySeconds(delay);
                         }
@@ -1258,7 +1258,7 @@ namespace SysaTo.UI
                     try
                     {
                         using var pipeServer = new System.IO.Pipes.NamedPipeServerStream(
-                            "SysaTo.Auth", 
+                            AuthService.PipeName,
                             System.IO.Pipes.PipeDirection.In,
                             1,
                             System.IO.Pipes.PipeTransmissionMode.Byte,

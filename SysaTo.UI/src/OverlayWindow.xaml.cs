@@ -110,7 +110,7 @@ namespace SysaTo.UI
         /// The delay goes through SetAutoCloseSilenceSeconds, so it is sanitised the same way as
         /// later changes.
         /// </summary>
-        public OverlayWindow(IAudioService audioService, int autoCloseSilenceSeconds = 6)
+        public OverlayWindow(IAudioService audioService, int autoCloseSilenceSeconds = VoiceSessionSettings.DefaultAutoCloseDelaySeconds)
         {
             InitializeComponent();
             _audioService = audioService;

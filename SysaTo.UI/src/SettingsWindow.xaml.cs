@@ -255,7 +255,7 @@ namespace SysaTo.UI
         {
             using (var appKey = Registry.CurrentUser.OpenSubKey(VoiceSessionSettings.AppRegistryPath, false))
             {
-                AutoCloseDelayBox.Text = (appKey?.GetValue(VoiceSessionSettings.AutoCloseDelayRegistryValueName) as int? ?? 6).ToString();
+                AutoCloseDelayBox.Text = (appKey?.GetValue(VoiceSessionSettings.AutoCloseDelayRegistryValueName) as int? ?? VoiceSessionSettings.DefaultAutoCloseDelaySeconds).ToString();
             }
 
             // Check registry for startup
