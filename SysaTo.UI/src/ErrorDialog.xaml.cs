@@ -31,14 +31,13 @@ public partial class ErrorDialog : Window
         _dialogTitle = title;
         _dialogMessage = message;
         _dialogDetails = details;
-        var vm = new ErrorDialogViewModel
+        _viewModel = new ErrorDialogViewModel
         {
             DialogTitle = title,
             Message = message,
             Details = details
         };
-        DataContext = vm;
-        _viewModel = vm;
+        DataContext = _viewModel;
     }
 
     /// <summary>

@@ -390,7 +390,6 @@ public class AuthService : IAuthService, IDisposable
             // Only a redirect carries the code in Location; any other status, such as 200 or 401,
             // ends the flow.
             if (authorizeResponse.StatusCode != HttpStatusCode.Found &&
-                authorizeResponse.StatusCode != HttpStatusCode.Found &&
                 authorizeResponse.StatusCode != HttpStatusCode.Moved)
             {
                 // Something went wrong — the authorize call should always 302.
